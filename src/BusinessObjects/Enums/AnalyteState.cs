@@ -1,0 +1,9 @@
+namespace FENVOLOR.BusinessObjects.Enums
+{
+    public enum AnalyteState
+    {
+        Blood,
+        Cell,
+        Plasma
+    }
+}

@@ -1,0 +1,11 @@
+namespace FENVOLOR.BusinessObjects.Enums
+{
+    public enum OrderType
+    {
+        Diagnostics,
+        Veteriniary,
+        Pharmacological,
+        AnimalTest,
+        OrderNo
+    }
+}

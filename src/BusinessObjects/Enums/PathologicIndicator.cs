@@ -1,0 +1,11 @@
+namespace FENVOLOR.BusinessObjects.Enums
+{
+    public enum PathologicIndicator
+    {
+        PlusHalf,
+        PlusIsPathologic,
+        MinusHalf,
+        MinusIsPathologic,
+        HasOffRangeResult
+    }
+}

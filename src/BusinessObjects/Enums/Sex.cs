@@ -1,0 +1,11 @@
+namespace FENVOLOR.BusinessObjects.Enums
+{
+    public enum Sex
+    {
+        Unspecified,
+        Male,
+        Female,
+        MoreThanOne,
+        Diverse
+    }
+}

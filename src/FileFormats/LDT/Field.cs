@@ -1,0 +1,6 @@
+namespace FENVOLOR.FileFormats.LDT
+{
+    public class Field : AbstractField
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace FENVOLOR.FileFormats.LDT
+{
+    public class Record : AbstractRecord
+    {
+    }
+}
