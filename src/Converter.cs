@@ -371,7 +371,6 @@ namespace FENVOLOR.Converters
                                             DateTime DateOfReceiptNotNull = DateOfReceipt.Value;
                                             if (dateOfPeriod <= DateOfReceiptNotNull)
                                             {
-                                                DateOfReceiptNotNull = DateOfReceipt.Value;
                                                 var diff = DateOfReceiptNotNull.Subtract(dateOfPeriod);
                                                 patient.DayOfPeriod = diff.Days + 1;
                                                 found = true;
